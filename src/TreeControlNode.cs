@@ -7,6 +7,7 @@ namespace Welvitor.Controls
 	[Flags()]
 	public enum ClipboardBits
 	{
+		None = 0x00,
 		Cut = 0x01,
 		Copy = 0x02,
 		Paste = 0x04,
@@ -17,6 +18,7 @@ namespace Welvitor.Controls
 	[Flags()]
 	public enum MoveNodeBits
 	{
+		None = 0x00,
 		Insert = 0x01,
 		AddChild = 0x02,
 		Link = 0x04,
@@ -32,6 +34,17 @@ namespace Welvitor.Controls
 		private bool m_bRadioNode = false;
 		private bool m_bIsChecked;
 		private bool m_bIsExpanded;
+
+		// TreeNode.Clone creates the copy of a node through the parameterless constructor of its
+		// type.
+		public TreeControlNode()
+		{
+		}
+
+
+		public TreeControlNode(string text) : base(text)
+		{
+		}
 
 		/// <summary>
 		/// Children and expanded state are not copied, and Tag points to the same object as the
