@@ -63,6 +63,17 @@ namespace Welvitor.Controls
 			m_bRadioNode = src.m_bRadioNode;
 		}
 
+		/// <summary>
+		/// TreeNode.Clone copies children through this same override, so every node of the copy gets
+		/// CopySource from the node it copies.
+		/// </summary>
+		public override object Clone()
+		{
+			TreeControlNode copy = (TreeControlNode)base.Clone();
+			copy.CopySource(this);
+			return copy;
+		}
+
 		public virtual MoveNodeBits CanMoveNode(TreeControlNode source)
 		{
 			// Zero means no move of any kind is allowed by default.
