@@ -1145,9 +1145,8 @@ namespace Welvitor.Controls
                 else
                     treeView.ContextMenu.MenuItems.Clear();
                 
-                // Undo is enabled only by a recorded delete; after a copy, where only the add slot
-                // is set, the menu shows it disabled while Ctrl+Z still works.
-                itemUndo.Enabled = m_deletedNode.node != null;
+                // Undo is enabled when either undo slot holds a node, as Undo() acts on either.
+                itemUndo.Enabled = m_deletedNode.node != null || m_addedNode.node != null;
                 treeView.ContextMenu.MenuItems.Add(itemUndo);
 
                 return;
@@ -1221,7 +1220,7 @@ namespace Welvitor.Controls
             itemDelete.Enabled = node.CanDelete;
             treeView.ContextMenu.MenuItems.Add(itemDelete);
 
-            itemUndo.Enabled = m_deletedNode.node != null;
+            itemUndo.Enabled = m_deletedNode.node != null || m_addedNode.node != null;
             treeView.ContextMenu.MenuItems.Add(itemUndo);
 
             treeView.ContextMenu.MenuItems.Add("-");
