@@ -943,9 +943,9 @@ namespace Welvitor.Controls
 
                 MoveNodeBits op = active.CanMoveNode(m_nodeOnClipboard);
 
-                // Paste is offered only when the selection accepts the node as a sibling; AddChild
-                // alone is not enough here, although CopyNode would allow it.
-                return ! ((op & MoveNodeBits.Insert) == 0);
+                // Paste is offered when the selection accepts the node as a sibling or as a child,
+                // as CopyNode allows.
+                return ! ((op & (MoveNodeBits.Insert | MoveNodeBits.AddChild)) == 0);
             }
         }
 
