@@ -1383,12 +1383,12 @@ namespace Welvitor.Controls
                 // node's state is saved first and restored afterwards.
                 root.KeepState();
                 TreeState(root, true);
+
+                // The rebuild and restoring check states raise AfterCheck; the flag, held across
+                // both, stops those events from running radio logic or node callbacks.
+                m_bRestoreState = true;
                 treeView.CheckBoxes = value;
                 root.RestoreState();
-
-                // Restoring check states raises AfterCheck; the flag stops those events from
-                // running radio logic or node callbacks.
-                m_bRestoreState = true;
                 TreeState(root, false);
                 m_bRestoreState = false;
             }
