@@ -1172,7 +1172,7 @@ namespace Welvitor.Controls
                     if (e.Clicks == 1)
                         BeginLabelEdit(node);
 
-                    if (e.Clicks > 1 && PropertyOpen != null)
+                    if (e.Clicks > 1 && node.HasProperties && PropertyOpen != null)
                     {
                         var args = new PropertyPanelEventArgs(node);
                         PropertyOpen(this, args);
