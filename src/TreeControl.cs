@@ -968,7 +968,7 @@ namespace Welvitor.Controls
             CancelLabelEdit();
 
             //  Rule out things we can't edit
-            if (! node.Editable)
+            if (! m_bEditable || ! node.Editable)
                 return;
 
             //  Comply with standard:
@@ -1010,15 +1010,21 @@ namespace Welvitor.Controls
             if (e.Label == null)                    // User change 0
                 return;
 
+            // With UniqueLabel set, a label that a sibling already has is refused like a blank one.
+            bool taken = false;
+            if (m_bUniqueLabel && e.Node.Parent != null)
+                foreach (TreeNode sibling in e.Node.Parent.Nodes)
+                    taken |= sibling != e.Node && sibling.Text == e.Label;
+
             //  Guard opertaion
-            if (e.Label.Length == 0)
+            if (e.Label.Length == 0 || taken)
             {
-                // A blank label is rejected and the edit reopened on the same node so the user can
-                // enter a new name.
+                // A blank or taken label is rejected and the edit reopened on the same node so the
+                // user can enter a new name.
                 e.CancelEdit = true;
 
-                MessageBox.Show("Label can not be blank", "Tree Node Edit",
-                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(taken ? "Label must be unique within branch" : "Label can not be blank",
+                    "Tree Node Edit", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 m_labelEditNode.BeginEdit();
                 treeView.LabelEdit = false;
@@ -1225,7 +1231,7 @@ namespace Welvitor.Controls
 
             treeView.ContextMenu.MenuItems.Add("-");
 
-            if (node.Editable)
+            if (m_bEditable && node.Editable)
                 treeView.ContextMenu.MenuItems.Add("Rename", handler);
 
             if (node.HasProperties && PropertyOpen != null)
