@@ -898,6 +898,8 @@ namespace Welvitor.Controls
                     DeleteNode(active);
                     break;
                 case "Rename":
+                    // Choosing Rename is an edit request of its own, whichever click opened the menu.
+                    m_selectCount = 2;
                     BeginLabelEdit(treeView.SelectedNode as TreeControlNode);
                     break;
                 case "Properties":
