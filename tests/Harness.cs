@@ -120,10 +120,17 @@ namespace Welvitor.Controls.Tests
                         }
                 }
             });
+            closer.IsBackground = true;
             closer.Start();
-            act();
-            done = true;
-            closer.Join();
+            try
+            {
+                act();
+            }
+            finally
+            {
+                done = true;
+                closer.Join();
+            }
             return seen;
         }
 
