@@ -413,6 +413,10 @@ namespace Welvitor.Controls
             if (dest == null || src == null ||
                       dest.Parent == null || dest == src)
                 return;
+            // Nor can a node move into its own branch, where it would become its own ancestor.
+            for (TreeNode up = dest.Parent; up != null; up = up.Parent)
+                if (up == src)
+                    return;
 
             //  Determine how we're moving the dude around
 

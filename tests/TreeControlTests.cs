@@ -191,7 +191,7 @@ namespace Welvitor.Controls.Tests
         }
 
         [Fact]
-        public void ARefusingTargetOrTheDraggedNodeItselfTakesNothing()
+        public void ARefusingTargetTheDraggedNodeItselfOrItsOwnBranchTakesNothing()
         {
             using (var h = new Harness())
             {
@@ -199,6 +199,8 @@ namespace Welvitor.Controls.Tests
                 Assert.Equal(DragDropEffects.None, h.Drop(h.C, h.A));
                 h.Drop(h.C, h.C);
                 h.Drop(h.C, h.C, 8);
+                h.Drop(h.A, h.A1);
+                Assert.Same(h.A, h.A1.Parent);
                 Assert.Equal(new[] { "A", "B", "C" }, h.Root.Nodes.Cast<TreeNode>().Select(n => n.Text));
                 Assert.False(h.Tree.IsDirty);
             }
