@@ -1539,6 +1539,7 @@ namespace Welvitor.Controls
                 {
                     m_dragInfo.dragSource = null;   //  Don't allow operation to continue
                     m_deletedNode.node = null;      //  Don't allow undo
+                    m_addedNode.node = null;        //  Of either half of a move
                 }
             }
         }

@@ -425,6 +425,12 @@ namespace Welvitor.Controls.Tests
                 h.Tree.Freeze = false;
                 h.Key(Keys.Control | Keys.Z);
                 Assert.Equal(2, h.Root.Nodes.Count);
+
+                h.Drop(h.C, h.A);
+                h.Tree.Freeze = true;
+                h.Tree.Freeze = false;
+                h.Key(Keys.Control | Keys.Z);
+                Assert.Equal(new[] { "C", "A" }, h.Root.Nodes.Cast<TreeNode>().Select(n => n.Text));
             }
         }
 
