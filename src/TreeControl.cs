@@ -1060,8 +1060,8 @@ namespace Welvitor.Controls
         private void treeView_AfterCheck(object sender, TreeViewEventArgs e)
         {
             // While a tree state is being restored, programmatic check changes must not trigger
-            // radio grouping or OnChecked.
-            if (m_bRestoreState)
+            // radio grouping or OnChecked; a placeholder node has neither.
+            if (m_bRestoreState || ! (e.Node is TreeControlNode))
                 return;
             CancelLabelEdit();
             RadioSelectNode(e.Node);
@@ -1113,8 +1113,8 @@ namespace Welvitor.Controls
             //  Clean call, operate this way
             m_selectedNode = e.Node as TreeControlNode;
 
-            //  Preconditions
-            if (e.Node == null)
+            //  Preconditions (a designer placeholder, shown until a tree is attached, is a plain TreeNode)
+            if (m_selectedNode == null)
                 return;
 
             //  Under keyboard control, there are problems if no node selected, as

@@ -446,6 +446,12 @@ namespace Welvitor.Controls.Tests
                 Assert.Equal(1, h.B.Selects);
                 h.Tree.SelectedNode = null;
                 Assert.Equal(new TreeNode[] { h.B, null }, seen);
+
+                var bare = new TreeControl { CheckBoxes = true };
+                h.Form.Controls.Add(bare);
+                var placeholder = ((TreeView)bare.Controls[0]).Nodes[0];
+                placeholder.TreeView.SelectedNode = placeholder;
+                placeholder.Checked = true;
             }
         }
     }
