@@ -374,7 +374,7 @@ namespace Welvitor.Controls
             //  Keep track of the node we're going to be moving (and moved)
 
 
-            TreeControlNode test = null;
+            TreeControlNode restored = null;
 
             treeView.BeginUpdate();
 
@@ -392,11 +392,11 @@ namespace Welvitor.Controls
                 //  Expand the restored node
                 
                 m_deletedNode.node.Expand();
-                test = m_deletedNode.node;
+                restored = m_deletedNode.node;
             }
 
             treeView.EndUpdate();
-            SelectedNode = test;
+            SelectedNode = restored;
             // Both slots are cleared after the rollback, so undo works only once per action; a
             // second undo does nothing.
             Dirty(true, true, true);
@@ -645,22 +645,22 @@ namespace Welvitor.Controls
         /// <summary>
         /// Handle object query for drag operations
         /// </summary>
-        /// <param name="e"></param>
+        /// <param name="data"></param>
         /// <returns></returns>
-        private TreeControlNode GetDragSource(IDataObject e)
+        private TreeControlNode GetDragSource(IDataObject data)
         {
             // Only drags started by this control are accepted; outside data, or a drag already
             // ended, gives null.
             if (m_dragInfo.dragSource == null)
                 return null;
             
-            Type test = m_dragInfo.dragSource.GetType();
+            Type sourceType = m_dragInfo.dragSource.GetType();
 
             // The data object only proves that a node of the same type is carried; the stored
             // source reference is what is returned.
-            if (e.GetDataPresent(test))
+            if (data.GetDataPresent(sourceType))
             {
-                object obj = e.GetData(test);
+                object obj = data.GetData(sourceType);
 
                 return m_dragInfo.dragSource;
             }
@@ -743,29 +743,29 @@ namespace Welvitor.Controls
 
             //  Estimate where target node lives
             Point pt = treeView.PointToClient(new Point(e.X, e.Y));
-            TreeControlNode test = treeView.GetNodeAt(pt) as TreeControlNode;
+            TreeControlNode target = treeView.GetNodeAt(pt) as TreeControlNode;
 
             //  Copy data to overwrite drag and drop storage
-            if (m_dragInfo.dragSource == test)
+            if (m_dragInfo.dragSource == target)
                 e.Effect = DragDropEffects.None;
             else
             {
                 //  Tests for validity of the node we're trying to do assignment to
-                m_dragInfo.moveBits = test.CanMoveNode(dragSource);
+                m_dragInfo.moveBits = target.CanMoveNode(dragSource);
 
                 // A target that refuses both insertion and child addition ends the drop with the
                 // drag slots still set; ItemDrag clears them after DoDragDrop returns.
                 if ((m_dragInfo.moveBits & (MoveNodeBits.Insert | MoveNodeBits.AddChild)) == 0)
                     return;
 
-                m_dragInfo.dragToNode = test;
+                m_dragInfo.dragToNode = target;
                 m_dragInfo.effects = e.Effect;
 
                 //  If counted a right mouse button, we have a copy action pending so
                 //  we need to handle that after making the user choose what to do
                 
                 if (m_dragInfo.bRightMouseButton)
-                    m_dragInfo.dropMenu.Show(this, test.Bounds.Location);
+                    m_dragInfo.dropMenu.Show(this, target.Bounds.Location);
                 else
                     ExecMove();
             }
