@@ -660,8 +660,6 @@ namespace Welvitor.Controls
             // source reference is what is returned.
             if (data.GetDataPresent(sourceType))
             {
-                object obj = data.GetData(sourceType);
-
                 return m_dragInfo.dragSource;
             }
 
@@ -1120,7 +1118,7 @@ namespace Welvitor.Controls
             //  Under keyboard control, there are problems if no node selected, as
             //  only default context menu functionality is available to repair the
             //  situation
-            (e.Node as TreeControlNode).OnSelected();
+            m_selectedNode.OnSelected();
 
             if (this.NodeSelected != null)
                 NodeSelected(this, new TreeViewEventArgs(e.Node));
