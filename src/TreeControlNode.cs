@@ -77,7 +77,7 @@ namespace Welvitor.Controls
 		public virtual MoveNodeBits CanMoveNode(TreeControlNode source)
 		{
 			// Zero means no move of any kind is allowed by default.
-			return 0;
+			return MoveNodeBits.None;
 		}
 
 		public virtual void UpdateLabel(TreeControlNode parent)
@@ -99,7 +99,7 @@ namespace Welvitor.Controls
 		public virtual ClipboardBits ClipboardActions()
 		{
 			// Zero means no clipboard action is offered by default.
-			return 0;
+			return ClipboardBits.None;
 		}
 
 
